@@ -139,7 +139,7 @@ public partial class App : Application
         catch { }
 
         var batch = Path.Combine(Path.GetTempPath(), "pingwei-uninstall.cmd");
-        File.WriteAllText(batch, "@echo off\r\nping 127.0.0.1 -n 3 >nul\r\nrmdir /s /q \"" + installDir + "\"\r\ndel \"%~f0\"\r\n");
+        File.WriteAllText(batch, "@echo off\r\nchcp 65001 >nul\r\nping 127.0.0.1 -n 3 >nul\r\nrmdir /s /q \"" + installDir + "\"\r\ndel \"%~f0\"\r\n");
         Process.Start(new ProcessStartInfo
         {
             FileName = batch,
